@@ -67,14 +67,14 @@ public class App : Application
         {
             desktop.MainWindow = new MainWindow
             {
-                DataContext = new MainViewModel(initialized: false)
+                DataContext = new MainViewModel(loadTables: true)
             };
         }
         else if (ApplicationLifetime is ISingleViewApplicationLifetime singleViewPlatform)
         {
             singleViewPlatform.MainView = new MainView
             {
-                DataContext = new MainViewModel(initialized: false)
+                DataContext = new MainViewModel(loadTables: true)
             };
         }
 

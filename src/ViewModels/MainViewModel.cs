@@ -420,9 +420,14 @@ public class MainViewModel : ViewModelBase
         // Reset first so an empty or missing value leaves an empty tree rather than the previous
         // record.
         JsonData = new TreeNode { Children = new List<TreeNode>() };
+        RootNodes = new ObservableCollection<JsonTreeNode>();
+        lbRootNodes = new ObservableCollection<JsonTreeNode>();
+        OnPropertyChanged(nameof(lbRootNodes));
+        JSONString = "";
+        OnPropertyChanged(nameof(JSONString));
         _lastValue = _lastOpen.Database.Get(key);
-        // A missing key and an empty value are treated alike: the view keeps whatever tree and
-        // text it had.
+        // A missing key and an empty value are treated alike: the view shows an empty tree and
+        // text.
         if (string.IsNullOrEmpty(_lastValue)) return;
         try
         {
@@ -489,8 +494,8 @@ public class MainViewModel : ViewModelBase
         int j = 0;
         var iterator = target.Activate().NewIterator();
         iterator.SeekToFirst();
-        // Prefix increment stops the loop after 99 keys, not 100; keys are decoded as UTF-8.
-        for (; iterator != null && iterator.Valid() && ++j < 100; iterator = iterator.Next()) lbKeyItems.Add(System.Text.Encoding.UTF8.GetString(iterator.Key()));
+        // Lists the first 100 keys; keys are decoded as UTF-8.
+        for (; iterator != null && iterator.Valid() && j++ < 100; iterator = iterator.Next()) lbKeyItems.Add(System.Text.Encoding.UTF8.GetString(iterator.Key()));
         // The separator follows the style already present in BasePath so the title looks like a
         // native path.
         var slash = BasePath != null && BasePath.IndexOf("\\") > -1 ? "\\" : "/";
@@ -563,8 +568,8 @@ public class MainViewModel : ViewModelBase
             int j = 0;
             lbKeyItems.Clear();
 
-            // As in OpenTable, the prefix increment caps the list at 49 keys.
-            for (; iterator.Valid() && ++j < 50; iterator = iterator.Next())
+            // As in OpenTable, the list is capped, here at 50 keys.
+            for (; iterator.Valid() && j++ < 50; iterator = iterator.Next())
             {
                 lbKeyItems.Add(iterator.StringKey());
             }
@@ -656,9 +661,10 @@ public class MainViewModel : ViewModelBase
     private void RunSearch()
     {
         lblSearchSummaryText = string.Empty;
-        // The root node itself is not tested, only its descendants; the call throws when no record
-        // is loaded or the filter text is null.
-        Collection<JsonTreeNode> res = RootNodes[0].SearchNodes(txtValueFilterText, cbIsRegex);
+        // The root node itself is not tested, only its descendants; with no record loaded or no
+        // filter text there is nothing to match.
+        Collection<JsonTreeNode> res = RootNodes?.Count > 0 && txtValueFilterText != null
+            ? RootNodes[0].SearchNodes(txtValueFilterText, cbIsRegex) : new Collection<JsonTreeNode>();
         SearchResults = res;
         if (res == null || res.Count < 1)
         {

@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json;
 using System;
 using System.IO;
 using LordaBex.ViewModels;
@@ -36,10 +37,10 @@ public class App : Application
         }
 
         // Escape existing backslashes and double quotes
-        value = value.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        // Backslashes are doubled before quotes are escaped so the added ones stay single: C:\a"b
-        // is written as C:\\a\"b. The whole file is replaced, dropping any other settings.
-        File.WriteAllText(configFilePath, "{\"" + key + "\": \"" + value + "\"}", System.Text.Encoding.UTF8);
+        value = JsonConvert.ToString(value);
+        // Key and value are written as JSON strings, control characters escaped too: C:\a"b is
+        // written as "C:\\a\"b". The whole file is replaced, dropping any other settings.
+        File.WriteAllText(configFilePath, "{" + JsonConvert.ToString(key) + ": " + value + "}", System.Text.Encoding.UTF8);
     }
 
     public override void Initialize()

@@ -75,7 +75,7 @@ public class MainViewModel : ViewModelBase
         }
     }
 
-    private Collection<JsonTreeNode> _searchResults;
+    private Collection<JsonTreeNode> _searchResults = new();
     public Collection<JsonTreeNode> SearchResults
     {
         get => _searchResults;
@@ -249,7 +249,7 @@ public class MainViewModel : ViewModelBase
         {
             _configuration = App.Configuration;
             // Access configuration value
-            BasePath = _configuration != null ? _configuration["DbPath"].ToString() : null;
+            BasePath = _configuration != null ? _configuration["DbPath"]?.ToString() : null;
 
             // An invalid path is only logged; BasePath keeps the value and the Load button stays
             // enabled if it is non-empty.
@@ -324,7 +324,17 @@ public class MainViewModel : ViewModelBase
     {
         // Disabled before awaiting so a second click cannot start a parallel scan.
         IsBtnLoadEnabled = false;
-        await LoadTables();
+        try
+        {
+            await LoadTables();
+        }
+        catch (Exception e)
+        {
+            // A missing or unreadable base folder is reported, and Load can be tried again.
+            IsBusy = false;
+            IsBtnLoadEnabled = true;
+            UpdateStatus(e.Message, true);
+        }
     }
     #pragma warning restore CS8622
     /// <summary>
@@ -489,13 +499,15 @@ public class MainViewModel : ViewModelBase
         lbKeyItems.Clear();
 
         // The previous table's database is disposed before the new one opens, so at most one
-        // RocksDb handle is held at a time.
+        // RocksDb handle is held at a time, and none when the new one fails to open.
         if (_lastOpen != null) _lastOpen.OnDeselect();
+        _lastOpen = null;
         int j = 0;
         var iterator = target.Activate().NewIterator();
         iterator.SeekToFirst();
         // Lists the first 100 keys; keys are decoded as UTF-8.
         for (; iterator != null && iterator.Valid() && j++ < 100; iterator = iterator.Next()) lbKeyItems.Add(System.Text.Encoding.UTF8.GetString(iterator.Key()));
+        iterator.Dispose();
         // The separator follows the style already present in BasePath so the title looks like a
         // native path.
         var slash = BasePath != null && BasePath.IndexOf("\\") > -1 ? "\\" : "/";
@@ -576,6 +588,7 @@ public class MainViewModel : ViewModelBase
             if (lbKeyItems.Count > 0)
                 lbKeysSelectedIndex = 0;
         }
+        iterator.Dispose();
     }
 
     public string txtValueFilterText { get; set; }
@@ -622,6 +635,13 @@ public class MainViewModel : ViewModelBase
 
     private void Save()
     {
+        // Nothing is written unless a key of an open table is selected.
+        if (_lastOpen == null || LbKeySelectedItem == null)
+        {
+            UpdateStatus("No key selected", true);
+            return;
+        }
+
         // Check if the JSON is valid
         if (!IsJsonValid(JSONString))
         {
@@ -645,12 +665,14 @@ public class MainViewModel : ViewModelBase
         else { 
             lblStatusText = "✅ " + message;
         }
+        var shown = lblStatusText;
         // Start a task that lasts 2 seconds
         Task.Delay(2000).ContinueWith(_ =>
         {
-            // Reset the message to an empty string after 2 seconds
-            lblStatusText = "";
-        });
+            // Reset the message to an empty string after 2 seconds, on the UI thread, unless a
+            // newer message replaced it
+            if (lblStatusText == shown) lblStatusText = "";
+        }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private void CopyToClipboard()
@@ -663,8 +685,17 @@ public class MainViewModel : ViewModelBase
         lblSearchSummaryText = string.Empty;
         // The root node itself is not tested, only its descendants; with no record loaded or no
         // filter text there is nothing to match.
-        Collection<JsonTreeNode> res = RootNodes?.Count > 0 && txtValueFilterText != null
-            ? RootNodes[0].SearchNodes(txtValueFilterText, cbIsRegex) : new Collection<JsonTreeNode>();
+        Collection<JsonTreeNode> res;
+        try
+        {
+            res = RootNodes?.Count > 0 && txtValueFilterText != null
+                ? RootNodes[0].SearchNodes(txtValueFilterText, cbIsRegex) : new Collection<JsonTreeNode>();
+        }
+        catch (ArgumentException)
+        {
+            // A malformed pattern matches nothing as a regex, so only the plain text test is left.
+            res = RootNodes[0].SearchNodes(txtValueFilterText);
+        }
         SearchResults = res;
         if (res == null || res.Count < 1)
         {

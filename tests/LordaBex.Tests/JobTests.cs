@@ -10,7 +10,8 @@ using Avalonia.VisualTree;
 using LordaBex;
 using LordaBex.ViewModels;
 using LordaBex.Views;
-using Newtonsoft.Json.Linq;
+using Microsoft.Extensions.Configuration;
+using RocksDbSharp;
 using TextCopy;
 using Xunit;
 using static TestSetup;
@@ -25,6 +26,8 @@ public class JobTests
     public void J1_StartShowsTheSavedFolderInTheMainWindow()
     {
         App.Configuration = null;
+        Assert.Equal("No database selected", new MainViewModel(loadTables: true).BasePathDisplay);
+        App.Configuration = new ConfigurationBuilder().Build();
         Assert.Equal("No database selected", new MainViewModel(loadTables: true).BasePathDisplay);
 
         var dir = NewBase();
@@ -44,7 +47,7 @@ public class JobTests
     [AvaloniaFact]
     public void J2_ChosenFolderIsSavedAndResetsTheForm()
     {
-        var chosen = ChosenFolder = Path.Combine(NewBase(), "say \"hi\" \\ there");
+        var chosen = ChosenFolder = Path.Combine(NewBase(), "say \"hi\" \\ \tthere");
         var loaded = NewBase();
         NumberedTable(loaded, "t", 3);
         var vm = Loaded(loaded);
@@ -55,8 +58,8 @@ public class JobTests
         Until(() => vm.BasePath == chosen);
 
         var saved = File.ReadAllText(SettingsFile);
-        Assert.Contains("\\\"hi\\\" \\\\ there", saved);
-        Assert.Equal(chosen, (string)JObject.Parse(saved)["DbPath"]);
+        Assert.Contains("\\\"hi\\\" \\\\ \\tthere", saved);
+        Assert.Equal(chosen, new ConfigurationBuilder().AddJsonFile(SettingsFile).Build()["DbPath"]);
         Assert.Equal(chosen, vm.BasePathDisplay);
         Assert.Empty(vm.cbItems);
         Assert.Empty(vm.lbKeyItems);
@@ -82,6 +85,10 @@ public class JobTests
         Assert.Contains($"\"{open.Key}\"", vm.JSONString);
         Assert.Equal($"{dir}/{open.Key}", vm.WindowTitle);
         Assert.False(vm.IsBtnLoadEnabled);
+
+        vm = Loaded(Path.Combine(dir, "missing"));
+        Assert.StartsWith("❌ Could not find", vm.lblStatusText);
+        Assert.True(vm.IsBtnLoadEnabled);
     }
 
     [AvaloniaFact]
@@ -100,6 +107,13 @@ public class JobTests
         Assert.Equal(new[] { "k000", "k001" }, vm.lbKeyItems);
         Assert.Contains($"\"{next.Key}\"", vm.JSONString);
         Assert.EndsWith(next.Key, vm.WindowTitle);
+
+        using (RocksDb.Open(new DbOptions(), previous.FullPathname))
+            Assert.ThrowsAny<RocksDbException>(() => vm.cbTableSelectedItem = previous);
+        vm.BtnSaveCommand.Execute(null);
+        Assert.Equal("❌ No key selected", vm.lblStatusText);
+        vm.cbTableSelectedItem = next;
+        Assert.Equal(new[] { "k000", "k001" }, vm.lbKeyItems);
     }
 
     [AvaloniaFact]
@@ -144,6 +158,8 @@ public class JobTests
         var dir = NewBase();
         Table(dir, "t", "r", "{\"name\": \"Ann\", \"kids\": [{\"name\": \"Bob\"}, {\"name\": \"Cid\"}]}");
         var vm = Loaded(dir);
+        vm.TvSelectedNode = vm.lbRootNodes[0];
+        Assert.False(vm.IsBtnNextEnabled);
 
         vm.txtValueFilterText = "name";
         vm.BtnFindCommand.Execute(null);
@@ -164,6 +180,9 @@ public class JobTests
         vm.txtValueFilterText = "^B.b$";
         vm.BtnFindCommand.Execute(null);
         Assert.Equal("Bob", Assert.Single(vm.SearchResults).Value);
+        vm.txtValueFilterText = "[";
+        vm.BtnFindCommand.Execute(null);
+        Assert.Equal("2 match(es) found", vm.lblSearchSummaryText);
 
         vm.txtValueFilterText = "zzz";
         vm.BtnFindCommand.Execute(null);
@@ -206,6 +225,13 @@ public class JobTests
         Assert.Equal("❌ Invalid JSON! Please correct and try again", vm.lblStatusText);
         Assert.Equal("{\"n\": 2}", vm.cbTableSelectedItem.Database.Get("k"));
         Until(() => vm.lblStatusText == "");
+
+        new MainWindow { DataContext = vm }.Show();
+        vm.txtFindText = "k";
+        vm.JSONString = "{\"n\": 3}";
+        vm.BtnSaveCommand.Execute(null);
+        Assert.Equal("❌ No key selected", vm.lblStatusText);
+        Assert.Equal("{\"n\": 2}", vm.cbTableSelectedItem.Database.Get("k"));
     }
 
     [AvaloniaFact]

@@ -361,8 +361,8 @@ public class MainViewModel : ViewModelBase
                 }
                 if (foundSst)
                 {
-                    var i = System.IO.Path.GetFileName(dir);
-                    items.Add(new ObretoTable(dir, BasePath, i));
+                    var name = System.IO.Path.GetFileName(dir);
+                    items.Add(new ObretoTable(dir, BasePath, name));
 
                 }
             }
@@ -405,8 +405,8 @@ public class MainViewModel : ViewModelBase
                 }
                 if (foundSst)
                 {
-                    var i = System.IO.Path.GetFileName(dir);
-                    items.Add(new ObretoTable(dir, BasePath, i));
+                    var name = System.IO.Path.GetFileName(dir);
+                    items.Add(new ObretoTable(dir, BasePath, name));
 
                 }
             }
@@ -447,11 +447,11 @@ public class MainViewModel : ViewModelBase
 
             // Pretty-printing through JToken means JSONString holds re-indented text, not the
             // bytes stored under the key.
-            var bob = JToken.Parse(_lastValue);
+            var record = JToken.Parse(_lastValue);
             RootNodes = new ObservableCollection<JsonTreeNode>();
-            RootNodes.Add(new JsonTreeNode("[document root]", bob));
+            RootNodes.Add(new JsonTreeNode("[document root]", record));
 
-            JSONString = bob.ToString();
+            JSONString = record.ToString();
             OnPropertyChanged(nameof(JSONString));
 
             stream.Close();
@@ -860,9 +860,9 @@ public class JsonTreeNode
         {
             // In regex mode a node matches by pattern or by plain text, because the
             // case-insensitive substring test always applies too.
-            var vm = isRegex && Regex.IsMatch(child.Value, searchArg) || child.Value.ToLower().Contains(searchArg.ToLower());
-            var nm = isRegex && Regex.IsMatch(child.Name, searchArg) || child.Name.ToLower().Contains(searchArg.ToLower());
-            if (vm || nm)
+            var valueMatches = isRegex && Regex.IsMatch(child.Value, searchArg) || child.Value.ToLower().Contains(searchArg.ToLower());
+            var nameMatches = isRegex && Regex.IsMatch(child.Name, searchArg) || child.Name.ToLower().Contains(searchArg.ToLower());
+            if (valueMatches || nameMatches)
             {
                 res.Add(child);
             }

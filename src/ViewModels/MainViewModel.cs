@@ -179,7 +179,7 @@ public class MainViewModel : ViewModelBase
             {
                 _txtFindText = value;
                 OnPropertyChanged(nameof(txtFindText));
-                btnFind_Click();
+                FindKeys();
             }
         }
     }
@@ -562,11 +562,11 @@ public class MainViewModel : ViewModelBase
             {
                 _txtFindEnabled = value;
                 OnPropertyChanged(nameof(TxtFindEnabled));
-                btnFind_Click();
+                FindKeys();
             }
         }
     }
-    private void btnFind_Click()
+    private void FindKeys()
     {
         // Nothing happens until a table is open.
         if (_lastOpen == null) return;
@@ -713,7 +713,7 @@ public class MainViewModel : ViewModelBase
 
     public class ObretoTable
     {
-        private string _folderName;
+        private string _fullPathname;
         private string _path;
         private int _count;
         private RocksDb _db;
@@ -731,7 +731,7 @@ public class MainViewModel : ViewModelBase
         {
             get
             {
-                return _folderName;
+                return _fullPathname;
             }
         }
 
@@ -749,7 +749,7 @@ public class MainViewModel : ViewModelBase
         /// </summary>
         public ObretoTable(string folder, string rootPath, string key)
         {
-            _folderName = folder;
+            _fullPathname = folder;
             _path = rootPath;
             _key = key;
         }

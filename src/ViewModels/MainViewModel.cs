@@ -249,7 +249,7 @@ public class MainViewModel : ViewModelBase
         {
             _configuration = App.Configuration;
             // Access configuration value
-            BasePath = _configuration != null ? _configuration["DbPath"]?.ToString() : null;
+            BasePath = _configuration?["DbPath"];
 
             // An invalid path is only logged; BasePath keeps the value and the Load button stays
             // enabled if it is non-empty.
@@ -487,8 +487,7 @@ public class MainViewModel : ViewModelBase
         list.Add(node);
         foreach (var child in node.Children)
         {
-            var tmp = FlattenTree(child);
-            foreach (var item in tmp)
+            foreach (var item in FlattenTree(child))
                 list.Add(item);
         }
         return list;
@@ -704,7 +703,7 @@ public class MainViewModel : ViewModelBase
         }
         else
         {
-            lblSearchSummaryText = $"{res.Count.ToString()} match(es) found";
+            lblSearchSummaryText = $"{res.Count} match(es) found";
             TvSelectedNode = res[0];
         }
         OnPropertyChanged(nameof(lblSearchSummaryText));
